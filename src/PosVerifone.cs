@@ -53,6 +53,7 @@ namespace PosTerminal
         private uint _authCode;
         private string _statusMessage;
         private dynamic _lib;
+        private const string LibTypeName = "VerifoneEcrLib.VerifoneEcr, Stubs";
         private const int OpenCloseTimeoutMilliseconds = 50;
 
         private const int CommadTimeoutMilliseconds = 30000;
@@ -63,6 +64,8 @@ namespace PosTerminal
         private volatile PosOperationStatus _currentState;
         private const byte OkResult = 0;
         private volatile bool _isOpen;
+
+        static PosVerifone() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
         public override bool IsInitialized => _isInitialized;
 
@@ -90,7 +93,8 @@ namespace PosTerminal
 
         /// <summary>
         /// Runs on a thread-pool worker while the caller blocks on mre until it finishes; it
-        /// returns at once when the library object already exists or logging is off, and errors are
+        /// returns at once when the library object already exists, otherwise creates it from its
+        /// type name and subscribes the two handlers, then turns logging on when asked; errors are
         /// logged, not thrown.
         /// </summary>
         public override void TryCreateLib(bool enableLogs)
@@ -102,6 +106,10 @@ namespace PosTerminal
                 {
                     if (LibCreated)
                         return;
+
+                    _lib = Activator.CreateInstance(Type.GetType(LibTypeName, true));
+                    _lib.OnTrxComplete += new Action<uint>(LibOnOnTrxComplete);
+                    _lib.OnMsgReceived += new Action<string>(LibOnOnMsgReceived);
 
                     if (!enableLogs)
                         return;
@@ -655,7 +663,7 @@ namespace PosTerminal
         /// </summary>
         private void LibOnOnMsgReceived(string statusMessage)
         {
-            string newStatusMessage = ChangeEncoding(statusMessage, Encoding.Default, Encoding.GetEncoding("windows-1251"));
+            string newStatusMessage = ChangeEncoding(statusMessage, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage), Encoding.GetEncoding("windows-1251"));
 
             if (_statusMessage == newStatusMessage)
                 return;
