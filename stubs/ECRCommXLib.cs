@@ -136,11 +136,14 @@ internal sealed class EcrCommX : IBPOS1Lib
 
     public void Confirm() => Run(() => _terminal.Book() ? 0 : 5);
 
-    public void Cancel() => Run(() =>
+    /// <summary>
+    /// The pending purchase is dropped at once, before the command ends.
+    /// </summary>
+    public void Cancel()
     {
         _terminal.Cancel();
-        return 0;
-    });
+        Run(() => 0);
+    }
 
     public void Settlement(byte merchantId) => Run(() =>
     {
