@@ -8,6 +8,7 @@
  * totals in major units.
  */
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Stubs;
@@ -166,16 +167,12 @@ internal sealed class EcrCommX : IBPOS1Lib
         }
         new Thread(() =>
         {
-            foreach (var state in states ?? Array.Empty<int>())
+            foreach (var state in (states ?? Array.Empty<int>()).Append(0))
             {
                 if (!Step(id, state))
                 {
                     return;
                 }
-            }
-            if (!Step(id, 0))
-            {
-                return;
             }
             lock (_sync)
             {

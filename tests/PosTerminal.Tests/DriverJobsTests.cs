@@ -2,8 +2,10 @@
  * The jobs that every driver offers, through PosTerminal with each driver on its stand-in, over a
  * COM port and, where the driver has one, over IP.
  */
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
+using Interfaces.PosTerminal.Enums;
 using Xunit;
 
 namespace PosTerminal.Tests;
@@ -153,15 +155,15 @@ public class DriverJobsTests
     public void ReportsPaymentStates(string driver)
     {
         using var terminal = Kiosk.Opened(Kiosk.Driver(driver), "3");
-        var states = new System.Collections.Concurrent.ConcurrentQueue<Interfaces.PosTerminal.Enums.PosOperationStatus>();
+        var states = new ConcurrentQueue<PosOperationStatus>();
         terminal.PaymentStateChanged += (_, e) => states.Enqueue(e.State);
 
         Assert.True(Kiosk.Pay(terminal, 12.50m).IsSuccess);
         Thread.Sleep(200);
 
-        Assert.Equal(new[] { "WaitingForCard", "CardRead", "PinEntry", "Authorization" },
-            states.Select(s => s.ToString()).Where(s => s != "TransactionNotInProgress"));
-        Assert.Equal("TransactionNotInProgress", states.Last().ToString());
+        Assert.Equal(new[] { PosOperationStatus.WaitingForCard, PosOperationStatus.CardRead, PosOperationStatus.PinEntry, PosOperationStatus.Authorization },
+            states.Where(s => s != PosOperationStatus.TransactionNotInProgress));
+        Assert.Equal(PosOperationStatus.TransactionNotInProgress, states.Last());
     }
 
     [Theory]
