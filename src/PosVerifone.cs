@@ -145,6 +145,7 @@ namespace PosTerminal
             {
                 _lib.PosOpen(comPortNumber);
                 _tcpConnectionUsed = false;
+                _isOpen = true;
 
                 return true;
             }
@@ -303,7 +304,7 @@ namespace PosTerminal
                 !_isOpen,
                 false);
 
-                PurchasePending.WaitOne(15);
+                PurchasePending.Set();
             }
             catch (COMException e)
             {
