@@ -3,8 +3,9 @@
  * code: the members that PosIngenico uses, over a SimulatedTerminal. A command sets LastResult to
  * 2 (busy) and ends a moment later on another thread with 0 or 1 (error, with LastErrorCode and
  * LastErrorDescription). Purchase walks LastStatMsgCode through the payment states (1 waiting for
- * card, 2 card read, 3 PIN entry, 4 authorization, then 0) before it fills the card fields.
- * CommClose ends at once, and ends a running command with an error. Amounts are in minor units,
+ * card, 2 card read, 3 PIN entry, 4 authorization, then 0) before it fills the card fields; the
+ * card is read 4 s after the prompt. CommClose ends at once, and ends a running command with an
+ * error. Amounts are in minor units,
  * totals in major units.
  */
 using System;
@@ -64,6 +65,7 @@ internal sealed class EcrCommX : IBPOS1Lib
     private const byte Error = 1;
     private const byte Busy = 2;
     private const int StepMilliseconds = 150;
+    private const int CardRead = 2;
     private static readonly int[] PaymentStates = { 1, 2, 3, 4 };
     private static readonly string[] Errors =
     {
@@ -186,7 +188,14 @@ internal sealed class EcrCommX : IBPOS1Lib
 
     private bool Step(int id, int state)
     {
-        Thread.Sleep(StepMilliseconds);
+        if (state == CardRead)
+        {
+            _terminal.ReadCard();
+        }
+        else
+        {
+            Thread.Sleep(StepMilliseconds);
+        }
         lock (_sync)
         {
             if (id != _command)

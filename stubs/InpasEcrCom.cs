@@ -6,7 +6,9 @@
  * onStateChanged for each state it passes and then onExecEnd with its result and the userArg.
  * Commands: 0 Open (Idle to Ready, needs comm.port COMn), 1 Start (Ready to WaitContinue, takes
  * operation), 2 Continue (runs the operation on the req.* values, back to Ready), 3 Cancel (to
- * Ready), 4 Close (to Idle). An error is 0x80000000 | source << 16 | subcode.
+ * Ready), 4 Close (to Idle). A sale reads the card 4 s after it starts; a Cancel while Continue
+ * runs is accepted, passes ForcedCancel and ends the sale with Comm UserCancel, back to Ready.
+ * An error is 0x80000000 | source << 16 | subcode.
  */
 using System;
 using System.Collections.Generic;
@@ -21,8 +23,8 @@ public class Ecr : IDisposable
 {
     private const int Idle = 0, Opening = 1, Ready = 2, WaitContinue = 3, OperationInit = 4, OperationStart = 5,
         ForcedCancel = 6, Closing = 8;
-    private const int SourceMain = 1, SourceCommSerial = 6;
-    private const int UnexpectedCmd = 3, Busy = 4, InvalidValue = 7, InvalidOpType = 8, OpenError = 5;
+    private const int SourceMain = 1, SourceComm = 5, SourceCommSerial = 6;
+    private const int UnexpectedCmd = 3, Busy = 4, InvalidValue = 7, InvalidOpType = 8, OpenError = 5, UserCancel = 4;
     private static readonly int[] Passing = { Opening, OperationInit, OperationStart, ForcedCancel, Closing };
     private static readonly string[] Operations = { "sale", "connection_check", "close_day", "get_term_ids", "sw_dl" };
 
@@ -31,6 +33,9 @@ public class Ecr : IDisposable
     private readonly object _sync = new();
     private int _state = Idle;
     private bool _busy;
+    private int _running;
+    private bool _cancelled;
+    private object _cancelArg;
 
     public event Action<int> onStateChanged;
 
@@ -74,7 +79,15 @@ public class Ecr : IDisposable
             _terminal.Log($"Exec {command} {Get("operation")}");
             if (_busy)
             {
-                return Error(SourceMain, Busy);
+                // Only a Cancel (3) while Continue (2) runs an operation is taken; the running
+                // command's end reports it.
+                if (command != 3 || _running != 2)
+                {
+                    return Error(SourceMain, Busy);
+                }
+                (_cancelled, _cancelArg) = (true, userArg);
+                _terminal.Cancel();
+                return 0;
             }
             var allowed = command switch
             {
@@ -88,6 +101,7 @@ public class Ecr : IDisposable
                 return Error(SourceMain, UnexpectedCmd);
             }
             _busy = true;
+            _running = command;
         }
         Task.Run(() => Finish(command, userArg));
         return 0;
@@ -106,13 +120,24 @@ public class Ecr : IDisposable
             3 => (0, Ready),
             _ => (Close(), Idle)
         };
+        bool cancelled;
+        object cancelArg;
         lock (_sync)
         {
             _state = state;
             _busy = false;
+            (cancelled, cancelArg, _cancelled) = (_cancelled, _cancelArg, false);
+        }
+        if (cancelled)
+        {
+            onStateChanged?.Invoke(ForcedCancel);
         }
         onStateChanged?.Invoke(state);
         onExecEnd?.Invoke(result, state, userArg);
+        if (cancelled)
+        {
+            onExecEnd?.Invoke(0, state, cancelArg);
+        }
     }
 
     private int OpenPort()
@@ -141,6 +166,10 @@ public class Ecr : IDisposable
                     || amount != decimal.Truncate(amount))
                 {
                     return Error(SourceMain, InvalidValue);
+                }
+                if (!_terminal.ReadCard())
+                {
+                    return Error(SourceComm, UserCancel);
                 }
                 var sale = _terminal.Authorize(amount / 100, Get("req.Currency"), 1);
                 _terminal.Book();

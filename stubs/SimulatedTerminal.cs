@@ -2,12 +2,14 @@
  * Stand-in, not a maker's code: the simulated card terminal behind the three terminal libraries'
  * stand-ins (ECRCommXLib, InpasEcrCom, VerifoneEcrLib). It keeps the link, the pending purchase,
  * the day's booked sales, the counters of RRN, auth code and invoice, and a serial number, and
- * answers from what it is sent. The card in its reader is a fixed test card. An amount of zero or
- * less is declined with response code 13; COM port 0 does not exist.
+ * answers from what it is sent. The card in its reader is a fixed test card, which a customer
+ * takes 4 s to present; Cancel ends that wait unread. An amount of zero or less is declined with
+ * response code 13; COM port 0 does not exist.
  */
 using System;
 using System.IO;
 using System.Net;
+using System.Threading;
 
 namespace Stubs;
 
@@ -33,9 +35,12 @@ internal sealed class SimulatedTerminal
 {
     public const string Approved = "00";
     public const string InvalidAmount = "13";
+    public const int CardReadMilliseconds = 4000;
 
     private const string CardPan = "4111111111111111";
     private static readonly object LogLocker = new();
+
+    private readonly ManualResetEventSlim _cancelled = new(false);
 
     private uint _rrn;
     private uint _authCode;
@@ -87,6 +92,15 @@ internal sealed class SimulatedTerminal
         return Pending = sale;
     }
 
+    /// <summary>
+    /// Waits while the customer presents the card; false when Cancel ends the wait first.
+    /// </summary>
+    public bool ReadCard()
+    {
+        _cancelled.Reset();
+        return !_cancelled.Wait(CardReadMilliseconds);
+    }
+
     public bool Book()
     {
         if (Pending == null)
@@ -99,7 +113,11 @@ internal sealed class SimulatedTerminal
         return true;
     }
 
-    public void Cancel() => Pending = null;
+    public void Cancel()
+    {
+        Pending = null;
+        _cancelled.Set();
+    }
 
     /// <summary>
     /// Returns the day's booked sales and starts a new day.

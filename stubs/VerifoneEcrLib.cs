@@ -3,8 +3,9 @@
  * PosVerifone), not the maker's code: the members PosVerifone calls, over a SimulatedTerminal.
  * A command ends on another thread: the terminal's status texts first (OnMsgReceived), then
  * OnTrxComplete with its code (0 = OK, 13 = declined amount, 100 = no link, 101 = nothing to
- * confirm, 102 = aborted). Confirm and abort are answered before the call returns. Like the
- * maker's library, it hands the terminal's windows-1251 text on decoded with the host's ANSI code
+ * confirm, 102 = aborted). Confirm and abort are answered before the call returns. A purchase
+ * shows the card prompt and reads the card 4 s later; an abort during that wait completes the
+ * purchase with 102, after the abort's own completion. Like the maker's library, it hands the terminal's windows-1251 text on decoded with the host's ANSI code
  * page. Counts are uint and amounts double.
  */
 using System;
@@ -23,7 +24,8 @@ public class VerifoneEcr
     private const int TransportTcp = 2;
     private const int StepMilliseconds = 100;
     private const uint Ok = 0, Declined = 13, NoLink = 100, NothingToConfirm = 101, Aborted = 102;
-    private static readonly string[] PaymentTexts = { "ВСТАВТЕ КАРТКУ", "КАРТКУ ПРОЧИТАНО", "ВВЕДІТЬ ПІН", "АВТОРИЗАЦІЯ" };
+    private static readonly string[] CardPrompt = { "ВСТАВТЕ КАРТКУ" };
+    private static readonly string[] PaymentTexts = { "КАРТКУ ПРОЧИТАНО", "ВВЕДІТЬ ПІН", "АВТОРИЗАЦІЯ" };
 
     private readonly SimulatedTerminal _terminal = new();
     private bool _logging;
@@ -94,21 +96,29 @@ public class VerifoneEcr
         _sale = null;
         Run(() =>
         {
+            if (!_terminal.ReadCard())
+            {
+                return Aborted;
+            }
+            ShowEach(PaymentTexts);
             _sale = _terminal.Authorize((decimal)(amount + addAmount), "980", merchant);
             (LastTrxAmount, LastTrxAddAmount, LastTrxTotalAmount) = (amount, addAmount, amount + addAmount);
             Show(_sale.Approved ? "СХВАЛЕНО" : "ВІДХИЛЕНО");
             return _sale.Approved ? Ok : Declined;
-        }, PaymentTexts);
+        }, CardPrompt);
     }
 
     public void PosConfirm() => Run(() => _terminal.Book() ? Ok : NothingToConfirm).Wait();
 
-    public void PosAbortTrx() => Run(() =>
+    public void PosAbortTrx()
     {
+        Run(() =>
+        {
+            Show("ОПЕРАЦІЮ СКАСОВАНО");
+            return Aborted;
+        }).Wait();
         _terminal.Cancel();
-        Show("ОПЕРАЦІЮ СКАСОВАНО");
-        return Aborted;
-    }).Wait();
+    }
 
     public void PosSettleReported() => Run(() =>
     {
@@ -136,13 +146,18 @@ public class VerifoneEcr
                 OnTrxComplete?.Invoke(NoLink);
                 return;
             }
-            foreach (var text in texts ?? Array.Empty<string>())
-            {
-                Show(text);
-                Thread.Sleep(StepMilliseconds);
-            }
+            ShowEach(texts ?? Array.Empty<string>());
             OnTrxComplete?.Invoke(work());
         });
+    }
+
+    private void ShowEach(string[] texts)
+    {
+        foreach (var text in texts)
+        {
+            Show(text);
+            Thread.Sleep(StepMilliseconds);
+        }
     }
 
     private void Show(string text)

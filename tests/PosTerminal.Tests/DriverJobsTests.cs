@@ -5,6 +5,7 @@
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Interfaces.PosTerminal.Enums;
 using Xunit;
 
@@ -87,6 +88,28 @@ public class DriverJobsTests
         Assert.Equal(0u, driver.CollectTotals().TotalsDebitNum);
         // The abort's timer releases PosTerminal's static locks 2 s after it; let it pass.
         Thread.Sleep(2100);
+    }
+
+    [Theory]
+    [InlineData("ingenico", null)]
+    [InlineData("pax", "E:0005:0004")]
+    [InlineData("verifone", null)]
+    public void AbortAtTheCardPromptEndsThePaymentUnpaid(string name, string errorCode)
+    {
+        var driver = Kiosk.Driver(name);
+        using var terminal = Kiosk.Opened(driver, "3");
+        var payment = Task.Run(() => Kiosk.Pay(terminal, 12.50m));
+        Thread.Sleep(500);
+
+        terminal.Abort();
+
+        Assert.False(payment.Result.IsSuccess);
+        Assert.Equal(errorCode, payment.Result.PaymentInfo.LastErrorCode);
+        Thread.Sleep(2100);
+        Assert.True(terminal.Ping());
+        Assert.True(Kiosk.Pay(terminal, 1).IsSuccess);
+        Assert.True(terminal.Settlement(null));
+        Assert.Equal(1u, driver.CollectTotals().TotalsDebitNum);
     }
 
     [Theory]
