@@ -5,8 +5,7 @@
  * LastErrorDescription). Purchase walks LastStatMsgCode through the payment states (1 waiting for
  * card, 2 card read, 3 PIN entry, 4 authorization, then 0) before it fills the card fields; the
  * card is read 4 s after the prompt. CommClose ends at once, and ends a running command with an
- * error. Amounts are in minor units,
- * totals in major units.
+ * error. Amounts are in minor units, totals in major units.
  */
 using System;
 using System.Linq;

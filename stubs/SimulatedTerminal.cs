@@ -35,8 +35,8 @@ internal sealed class SimulatedTerminal
 {
     public const string Approved = "00";
     public const string InvalidAmount = "13";
-    public const int CardReadMilliseconds = 4000;
 
+    private const int CardReadMilliseconds = 4000;
     private const string CardPan = "4111111111111111";
     private static readonly object LogLocker = new();
 

@@ -5,8 +5,9 @@
  * OnTrxComplete with its code (0 = OK, 13 = declined amount, 100 = no link, 101 = nothing to
  * confirm, 102 = aborted). Confirm and abort are answered before the call returns. A purchase
  * shows the card prompt and reads the card 4 s later; an abort during that wait completes the
- * purchase with 102, after the abort's own completion. Like the maker's library, it hands the terminal's windows-1251 text on decoded with the host's ANSI code
- * page. Counts are uint and amounts double.
+ * purchase with 102, after the abort's own completion. Like the maker's library, it hands the
+ * terminal's windows-1251 text on decoded with the host's ANSI code page. Counts are uint and
+ * amounts double.
  */
 using System;
 using System.Globalization;
