@@ -368,6 +368,8 @@ namespace PosTerminal
             {
                 return ExecuteCommand(() =>
                 {
+                    ResponseEvent.Reset();
+
                     _lib.PosConfirm();
 
                     if (!WaitResponse(out var autCode))
@@ -626,8 +628,8 @@ namespace PosTerminal
             // the OK value.
             autCode = AuthCode == 0 ? CustomFailedAuthCode : AuthCode;
 
-            // Leaves the event signalled after a timeout; Ping, Purchase, the echo test and
-            // settlement reset it before sending their command.
+            // Leaves the event signalled after a timeout; Ping, Purchase, Confirm, the echo test
+            // and settlement reset it before sending their command.
             ResponseEvent.Set();
 
             Logger.LogInformation($"Timeout {timeoutSec} occured");

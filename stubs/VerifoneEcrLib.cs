@@ -3,11 +3,10 @@
  * PosVerifone), not the maker's code: the members PosVerifone calls, over a SimulatedTerminal.
  * A command ends on another thread: the terminal's status texts first (OnMsgReceived), then
  * OnTrxComplete with its code (0 = OK, 13 = declined amount, 100 = no link, 101 = nothing to
- * confirm, 102 = aborted). Confirm and abort are answered before the call returns. A purchase
- * shows the card prompt and reads the card 4 s later; an abort during that wait completes the
- * purchase with 102, after the abort's own completion. Like the maker's library, it hands the
- * terminal's windows-1251 text on decoded with the host's ANSI code page. Counts are uint and
- * amounts double.
+ * confirm, 102 = aborted). An abort is answered before the call returns. A purchase shows the
+ * card prompt and reads the card 4 s later; an abort during that wait completes the purchase with
+ * 102, after the abort's own completion. Like the maker's library, it hands the terminal's
+ * windows-1251 text on decoded with the host's ANSI code page. Counts are uint and amounts double.
  */
 using System;
 using System.Globalization;
@@ -109,7 +108,7 @@ public class VerifoneEcr
         }, CardPrompt);
     }
 
-    public void PosConfirm() => Run(() => _terminal.Book() ? Ok : NothingToConfirm).Wait();
+    public void PosConfirm() => Run(() => _terminal.Book() ? Ok : NothingToConfirm);
 
     public void PosAbortTrx()
     {

@@ -19,9 +19,10 @@ public class DriverJobsTests
     [InlineData("pax", "3", "1300")]
     [InlineData("verifone", "3", "13")]
     [InlineData("verifone", "127.0.0.1:2000", "13")]
-    public void PaysByCard(string driver, string link, string amount)
+    public void PaysByCard(string name, string link, string amount)
     {
-        using var terminal = Kiosk.Opened(Kiosk.Driver(driver), link);
+        var driver = Kiosk.Driver(name);
+        using var terminal = Kiosk.Opened(driver, link);
         var serial = terminal.GetSerial();
 
         var payment = Kiosk.Pay(terminal, 12.50m);
@@ -33,6 +34,8 @@ public class DriverJobsTests
         Assert.Matches("^[0-9]{12}$", info.TransactionRrn);
         Assert.Matches("^[0-9]{6}$", info.AuthCode);
         Assert.Equal(serial, info.PosSerial);
+        // The payment is confirmed once: the terminal has nothing left to confirm.
+        Assert.False(driver.Confirm());
     }
 
     [Theory]
