@@ -100,8 +100,10 @@ public class PosIngenico : BasePos
     public override bool Open(byte comPortNumber, int waitOperationTimeoutSeconds)
     {
         _waitOperationTimeoutSeconds = waitOperationTimeoutSeconds;
-        // The port is stored so RefreshConnection can reopen the same port before later commands.
+        // The port is stored, and the TCP flag cleared, so RefreshConnection can reopen the same
+        // port before later commands.
         _comPortNumber = comPortNumber;
+        _useTcpIp = false;
         var opened = SendLibCommandWithResult(() =>
         {
             _lib.CommOpen(comPortNumber, LBaudRate);
@@ -401,11 +403,13 @@ public class PosIngenico : BasePos
     private void SendLibCommand(Action action)
     {
         // Waits at most 1500 ms for the previous command to finish, then runs whether or not the
-        // gate opened.
-        _commandLocker.WaitOne(CommadTimeoutMilliseconds);
+        // gate opened, so Abort and Close reach a running purchase. Only a command that took the
+        // gate closes and opens it.
+        var entered = _commandLocker.WaitOne(CommadTimeoutMilliseconds);
         try
         {
-            _commandLocker.Reset();
+            if (entered)
+                _commandLocker.Reset();
             action.Invoke();
         }
         catch (Exception e)
@@ -414,17 +418,20 @@ public class PosIngenico : BasePos
         }
         finally
         {
-            _commandLocker.Set();
+            if (entered)
+                _commandLocker.Set();
         }
     }
 
     /// <summary>
-    /// Uses the same gate as SendLibCommand. An exception is logged and default(T) is returned, so
-    /// bool commands report false and string commands report null.
+    /// Uses the same gate as SendLibCommand, but does not run while the previous command still
+    /// holds it after 1500 ms. That, or an exception, which is logged, returns default(T), so bool
+    /// commands report false and string commands report null.
     /// </summary>
     private T SendLibCommandWithResult<T>(Func<T> action)
     {
-        _commandLocker.WaitOne(CommadTimeoutMilliseconds);
+        if (!_commandLocker.WaitOne(CommadTimeoutMilliseconds))
+            return default;
         try
         {
             _commandLocker.Reset();

@@ -115,6 +115,18 @@ public class DriverJobsTests
         Assert.Equal(1u, driver.CollectTotals().TotalsDebitNum);
     }
 
+    [Fact]
+    public void IngenicoCommandSentDuringAPurchaseFailsAndLeavesItRunning()
+    {
+        var driver = Kiosk.Driver("ingenico");
+        using var terminal = Kiosk.Opened(driver, "3");
+        var purchase = Task.Run(() => driver.Purchase(12.50m, 0.50m, 1));
+        Thread.Sleep(500);
+
+        Assert.False(driver.Settlement(null));
+        Assert.True(purchase.Result);
+    }
+
     [Theory]
     [InlineData("ingenico")]
     [InlineData("pax")]
