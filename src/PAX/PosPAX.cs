@@ -248,8 +248,9 @@ namespace PosTerminal.PAX
 
 		private PaxResult Execute(string operationName, IDictionary<string, string> values = null)
 		{
-			var resultEvent = new ManualResetEvent(false);
+			var resultEvent = new ManualResetEventSlim(false);
 			var result = default(PaxResult);
+			var timeoutElapsed = false;
 
 			void finished(PaxResult r)
 			{
@@ -262,10 +263,10 @@ namespace PosTerminal.PAX
 
 			// This callback runs from onExecEnd when Start completes. It writes the request values
 			// only then and chains Continue, whose completion hands the final result to the
-			// waiting thread.
+			// waiting thread; after that thread's timeout it neither writes nor continues.
 			var execResult = Execute(PaxCommand.Start, (execRes, execState) =>
 			{
-				if (execRes.IsError)
+				if (execRes.IsError || timeoutElapsed)
 				{
 					finished(execRes);
 					return execRes;
@@ -291,7 +292,7 @@ namespace PosTerminal.PAX
 
 			// On timeout the operation is cancelled and PaxResult.Cancelled is returned; a
 			// callback that arrives later only sets this call's own event.
-			var timeoutElapsed = !resultEvent.WaitOne(waitTimeout);
+			timeoutElapsed = !resultEvent.Wait(waitTimeout);
 			if (timeoutElapsed)
 			{
 				Abort();
