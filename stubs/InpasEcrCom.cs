@@ -14,7 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Threading;
 using Stubs;
 
 namespace InpasEcrCom;
@@ -103,7 +103,7 @@ public class Ecr : IDisposable
             _busy = true;
             _running = command;
         }
-        Task.Run(() => Finish(command, userArg));
+        new Thread(() => Finish(command, userArg)) { IsBackground = true }.Start();
         return 0;
     }
 

@@ -132,13 +132,13 @@ public class VerifoneEcr
     public void PosSettleReportedMer(byte merchant) => PosSettleReported();
 
     /// <summary>
-    /// On another thread: shows each text a moment, then completes with the code that work
+    /// On a thread of its own: shows each text a moment, then completes with the code that work
     /// returns; on a closed link it shows so and completes with NoLink.
     /// </summary>
     private Task Run(Func<uint> work, string[] texts = null, [CallerMemberName] string command = null)
     {
         _terminal.Log(command);
-        return Task.Run(() =>
+        return Task.Factory.StartNew(() =>
         {
             if (!_terminal.IsOpen)
             {
@@ -148,7 +148,7 @@ public class VerifoneEcr
             }
             ShowEach(texts ?? Array.Empty<string>());
             OnTrxComplete?.Invoke(work());
-        });
+        }, TaskCreationOptions.LongRunning);
     }
 
     private void ShowEach(string[] texts)
