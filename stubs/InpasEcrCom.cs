@@ -32,8 +32,7 @@ public class Ecr : IDisposable
     private readonly Dictionary<string, string> _values = new();
     private readonly object _sync = new();
     private int _state = Idle;
-    private bool _busy;
-    private int _running;
+    private int? _running;
     private bool _cancelled;
     private object _cancelArg;
 
@@ -77,7 +76,7 @@ public class Ecr : IDisposable
         lock (_sync)
         {
             _terminal.Log($"Exec {command} {Get("operation")}");
-            if (_busy)
+            if (_running != null)
             {
                 // Only a Cancel (3) while Continue (2) runs an operation is taken; the running
                 // command's end reports it.
@@ -100,7 +99,6 @@ public class Ecr : IDisposable
             {
                 return Error(SourceMain, UnexpectedCmd);
             }
-            _busy = true;
             _running = command;
         }
         new Thread(() => Finish(command, userArg)) { IsBackground = true }.Start();
@@ -125,7 +123,7 @@ public class Ecr : IDisposable
         lock (_sync)
         {
             _state = state;
-            _busy = false;
+            _running = null;
             (cancelled, cancelArg, _cancelled) = (_cancelled, _cancelArg, false);
         }
         if (cancelled)
