@@ -32,12 +32,12 @@ public class PosIngenico : BasePos
 
     private const byte MerchantId = 1;
 
-    private const int LBaudRate = 115200;
+    private const int BaudRate = 115200;
 
     private const byte OkResult = 0;
     private const int ReadTimeoutMilliseconds = 50;
-    private const int CommadTimeoutMilliseconds = 1500;
-    private const int BetweenCommadsTimeoutMilliseconds = 1000;
+    private const int CommandTimeoutMilliseconds = 1500;
+    private const int BetweenCommandsTimeoutMilliseconds = 1000;
 
     private Thread _stateThread;
 
@@ -106,7 +106,7 @@ public class PosIngenico : BasePos
         _useTcpIp = false;
         var opened = SendLibCommandWithResult(() =>
         {
-            _lib.CommOpen(comPortNumber, LBaudRate);
+            _lib.CommOpen(comPortNumber, BaudRate);
             return WaitResultEx() == OkResult;
         });
         _isInitialized = opened;
@@ -405,7 +405,7 @@ public class PosIngenico : BasePos
         // Waits at most 1500 ms for the previous command to finish, then runs whether or not the
         // gate opened, so Abort and Close reach a running purchase. Only a command that took the
         // gate closes and opens it.
-        var entered = _commandLocker.WaitOne(CommadTimeoutMilliseconds);
+        var entered = _commandLocker.WaitOne(CommandTimeoutMilliseconds);
         try
         {
             if (entered)
@@ -430,7 +430,7 @@ public class PosIngenico : BasePos
     /// </summary>
     private T SendLibCommandWithResult<T>(Func<T> action)
     {
-        if (!_commandLocker.WaitOne(CommadTimeoutMilliseconds))
+        if (!_commandLocker.WaitOne(CommandTimeoutMilliseconds))
             return default;
         try
         {
@@ -459,7 +459,7 @@ public class PosIngenico : BasePos
         if (IsInitialized)
         {
             _lib.CommClose();
-            Thread.Sleep(BetweenCommadsTimeoutMilliseconds);
+            Thread.Sleep(BetweenCommandsTimeoutMilliseconds);
         }
         if (_useTcpIp)
         {
@@ -467,7 +467,7 @@ public class PosIngenico : BasePos
         }
         else
         {
-            _lib.CommOpen(_comPortNumber, LBaudRate);
+            _lib.CommOpen(_comPortNumber, BaudRate);
         }
         var initialized = WaitResultEx() == OkResult;
         if (!initialized)

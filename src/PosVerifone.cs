@@ -28,7 +28,7 @@ namespace PosTerminal
     /// </summary>
     public class PosVerifone : BasePos
     {
-        private string _ipAddres;
+        private string _ipAddress;
         private string _port;
         private bool _tcpConnectionUsed;
         private int _waitOperationTimeoutSeconds;
@@ -56,7 +56,7 @@ namespace PosTerminal
         private const string LibTypeName = "VerifoneEcrLib.VerifoneEcr, Stubs";
         private const int OpenCloseTimeoutMilliseconds = 50;
 
-        private const int CommadTimeoutMilliseconds = 30000;
+        private const int CommandTimeoutMilliseconds = 30000;
         /// <summary>
         /// Static gate that lets one ExecuteCommand run at a time; it starts open.
         /// </summary>
@@ -172,7 +172,7 @@ namespace PosTerminal
                 if (short.TryParse(port, out _)
                     && !string.IsNullOrEmpty(ipAddress))
                 {
-                    _ipAddres = ipAddress;
+                    _ipAddress = ipAddress;
                     _port = port;
                     _tcpConnectionUsed = true;
 
@@ -233,10 +233,10 @@ namespace PosTerminal
                 _lib.PosPing();
 
                 // Ping waits 10 seconds, not the configured operation timeout.
-                if (!WaitResponse(out var autCode, 10))
+                if (!WaitResponse(out var authCode, 10))
                     return false;
 
-                return autCode == OkResult;
+                return authCode == OkResult;
             });
 
             return _isInitialized;
@@ -339,10 +339,10 @@ namespace PosTerminal
                     // 102.5.
                     _lib.PosPurchaseMer((double)(sum + commissionSum), 0, merchant);
 
-                    if (!WaitResponse(out var autCode))
+                    if (!WaitResponse(out var authCode))
                         return false;
 
-                    return autCode == OkResult;
+                    return authCode == OkResult;
                 });
             }
             catch (Exception e)
@@ -372,10 +372,10 @@ namespace PosTerminal
 
                     _lib.PosConfirm();
 
-                    if (!WaitResponse(out var autCode))
+                    if (!WaitResponse(out var authCode))
                         return false;
 
-                    return autCode == OkResult;
+                    return authCode == OkResult;
                 }, false);
             }
             finally
@@ -414,7 +414,7 @@ namespace PosTerminal
                 else
                     _lib.PosSettleReported();
 
-                if (!WaitResponse(out var autCode))
+                if (!WaitResponse(out var authCode))
                     return false;
 
                 CollectTotals();
@@ -517,9 +517,9 @@ namespace PosTerminal
                     return true;
 
                 if (short.TryParse(_port, out var port)
-                    && !string.IsNullOrEmpty(_ipAddres))
+                    && !string.IsNullOrEmpty(_ipAddress))
                 {
-                    _lib.PosIP = _ipAddres;
+                    _lib.PosIP = _ipAddress;
                     _lib.PosPort = (ushort)port;
                     _lib.TransportType = 2; //TCP
                     _lib.PosOpen(0); //Open POS
@@ -588,7 +588,7 @@ namespace PosTerminal
         /// </summary>
         private T ExecuteCommand<T>(Func<T> command, bool needOpenConnection = true, bool needCloseConnection = false)
         {
-            _operationLocker.WaitOne(CommadTimeoutMilliseconds);
+            _operationLocker.WaitOne(CommandTimeoutMilliseconds);
 
             try
             {
@@ -613,20 +613,20 @@ namespace PosTerminal
             }
         }
 
-        private bool WaitResponse(out uint autCode, int? timeoutSec = null)
+        private bool WaitResponse(out uint authCode, int? timeoutSec = null)
         {
             // A null timeout falls back to the value given to Open, e.g. 60 seconds.
             timeoutSec ??= _waitOperationTimeoutSeconds;
 
             if (ResponseEvent.WaitOne(TimeSpan.FromSeconds(timeoutSec.Value)))
             {
-                autCode = AuthCode;
+                authCode = AuthCode;
                 return true;
             }
 
             // On timeout a zero AuthCode is replaced by CustomFailedAuthCode so callers never see
             // the OK value.
-            autCode = AuthCode == 0 ? CustomFailedAuthCode : AuthCode;
+            authCode = AuthCode == 0 ? CustomFailedAuthCode : AuthCode;
 
             // Leaves the event signalled after a timeout; Ping, Purchase, Confirm, the echo test
             // and settlement reset it before sending their command.
