@@ -202,8 +202,8 @@ public class PosTerminal : IPosTerminal
             Logger.LogInformation("Закриття з'єднання неможливе, POS в процесі оплати.");
             return;
         }
-        var isTransaction = OperationResetEvent.WaitOne(3000);
-        if (!isTransaction)
+        var isFree = OperationResetEvent.WaitOne(3000);
+        if (!isFree)
         {
             PaymentOperationResetEvent.Set();
             Logger.LogInformation("Закриття з'єднання неможливе POS зайнятий.");
@@ -333,8 +333,8 @@ public class PosTerminal : IPosTerminal
         {
             // A signaled event means no Purchase is holding it, so there is nothing to confirm.
             // WaitOne(0) takes the signal, and the finally block restores it.
-            var hasOperation = OperationResetEvent.WaitOne(0);
-            if (hasOperation)
+            var isFree = OperationResetEvent.WaitOne(0);
+            if (isFree)
             {
                 Logger.LogInformation("Operation is not completed. Confirmation result = False");
                 return new PaymentOperationResult(false, paymentInfo);
@@ -397,12 +397,12 @@ public class PosTerminal : IPosTerminal
         {
             // Probes the lock without blocking and gives the signal straight back if the probe
             // took it. True means an operation holds the lock.
-            var hasOperation = OperationResetEvent.WaitOne(0);
-            if (hasOperation)
+            var isFree = OperationResetEvent.WaitOne(0);
+            if (isFree)
             {
                 OperationResetEvent.Set();
             }
-            return !hasOperation;
+            return !isFree;
         }
     }
 
@@ -525,8 +525,8 @@ public class PosTerminal : IPosTerminal
         // unsignaled, both events are released so the terminal can be used again without Confirm.
         _purchaseConfirmUnlocker = new Timer(_ =>
         {
-            var hasOperation = PaymentOperationResetEvent.WaitOne(0);
-            if (!hasOperation)
+            var isFree = PaymentOperationResetEvent.WaitOne(0);
+            if (!isFree)
             {
                 Logger.LogInformation("Purchase Confirm unlocked.");
                 PaymentOperationResetEvent.Set();
