@@ -10,7 +10,6 @@ using Interfaces.PosTerminal.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System;
-using System.CodeDom;
 using System.IO;
 
 

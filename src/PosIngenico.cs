@@ -293,8 +293,6 @@ public class PosIngenico : BasePos
         {
             Thread.Sleep(TimeSpan.FromMilliseconds(ReadTimeoutMilliseconds));
         }
-        var errorCode = _lib.LastErrorCode;
-        var errorDescription = _lib.LastErrorDescription;
         sw.Stop();
         return _lib.LastResult;
     }

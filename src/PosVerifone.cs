@@ -10,7 +10,6 @@
 using Microsoft.Extensions.Logging;
 using System;
 using System.Globalization;
-using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;

@@ -2,17 +2,12 @@
  * Declares the callback that Ecr.Exec carries as its user argument, and a GetValue helper that
  * returns trimmed text, or null when the underlying call returns zero or less.
  */
-using System;
-using Galdelin.Kiosk.Data.Enums;
 using InpasEcrCom;
 
 namespace PosTerminal.PAX
 {
 	internal delegate PaxResult PaxCallback(PaxResult result, PaxState state);
-}
 
-namespace PosTerminal.PAX
-{
 	internal static class PaxExtensions
 	{
 		public static string GetValue(this Ecr ecr, string field)

@@ -21,7 +21,7 @@ namespace PosTerminal.PAX
 		}
 
 		private static readonly string _ok = "00";
-		private static ICollection<string> _validCodes = new System.Collections.Generic.HashSet<string>
+		private static ICollection<string> _validCodes = new HashSet<string>
 		{
 			"OFF",
 			"Y1",

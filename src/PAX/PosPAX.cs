@@ -325,7 +325,7 @@ namespace PosTerminal.PAX
 		private void OnCommandEnd(int result, int newState, object userArg)
 		{
 			if (userArg is PaxCallback callback)
-				callback((PaxResult)result, (PaxState)newState);
+				callback(result, (PaxState)newState);
 		}
 
 		/// <summary>
