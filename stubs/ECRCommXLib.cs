@@ -1,8 +1,7 @@
 /*
  * Stand-in for the Ingenico terminal's ECRcommX library (a COM object on Windows), not the maker's
  * code: the members that PosIngenico uses, over a SimulatedTerminal. A command sets LastResult to
- * 2 (busy) and ends a moment later on another thread with 0 or 1 (error, with LastErrorCode and
- * LastErrorDescription). Purchase walks LastStatMsgCode through the payment states (1 waiting for
+ * 2 (busy) and ends a moment later on another thread with 0 or 1 (error). Purchase walks LastStatMsgCode through the payment states (1 waiting for
  * card, 2 card read, 3 PIN entry, 4 authorization, then 0) before it fills the card fields; the
  * card is read 4 s after the prompt. CommClose ends at once, and ends a running command with an
  * error. Amounts are in minor units, totals in major units.
@@ -18,8 +17,6 @@ namespace ECRCommXLib;
 public interface IBPOS1Lib
 {
     byte LastResult { get; }
-    int LastErrorCode { get; }
-    string LastErrorDescription { get; }
     int LastStatMsgCode { get; }
     string TerminalInfo { get; }
     string CardHolder { get; }
@@ -66,11 +63,6 @@ internal sealed class EcrCommX : IBPOS1Lib
     private const int StepMilliseconds = 150;
     private const int CardRead = 2;
     private static readonly int[] PaymentStates = { 1, 2, 3, 4 };
-    private static readonly string[] Errors =
-    {
-        null, "Link is closed", "COM port not found", "Invalid address", "Declined", "No purchase to confirm",
-        "Interrupted by CommClose"
-    };
 
     private readonly SimulatedTerminal _terminal = new();
     private readonly object _sync = new();
@@ -78,8 +70,6 @@ internal sealed class EcrCommX : IBPOS1Lib
     private Sale _sale;
 
     public byte LastResult { get; private set; }
-    public int LastErrorCode { get; private set; }
-    public string LastErrorDescription { get; private set; }
     public int LastStatMsgCode { get; private set; }
     public string TerminalInfo { get; private set; }
     public string CardHolder => _sale?.CardHolder;
@@ -103,10 +93,10 @@ internal sealed class EcrCommX : IBPOS1Lib
 
     public void useLogging(int level, string path) => _terminal.LogPath = level > 0 ? path : null;
 
-    public void CommOpen(byte comPort, int baudRate) => Run(() => _terminal.Open(comPort) ? 0 : 2, linked: false);
+    public void CommOpen(byte comPort, int baudRate) => Run(() => _terminal.Open(comPort), linked: false);
 
     public void CommOpenTCP(string ipAddress, string port) =>
-        Run(() => _terminal.Open(ipAddress, int.TryParse(port, out var number) ? number : 0) ? 0 : 3, linked: false);
+        Run(() => _terminal.Open(ipAddress, int.TryParse(port, out var number) ? number : 0), linked: false);
 
     public void CommClose()
     {
@@ -116,27 +106,27 @@ internal sealed class EcrCommX : IBPOS1Lib
             _command++;
             LastStatMsgCode = 0;
             _terminal.Close();
-            End(LastResult == Busy ? 6 : 0);
+            LastResult = LastResult == Busy ? Error : Ok;
         }
     }
 
-    public void Ping() => Run(() => 0);
+    public void Ping() => Run(() => true);
 
     public void POSGetInfo() => Run(() =>
     {
         TerminalInfo = _terminal.Serial;
-        return 0;
+        return true;
     });
 
-    public void CheckConnection(byte printReceipt) => Run(() => 0);
+    public void CheckConnection(byte printReceipt) => Run(() => true);
 
     public void Purchase(uint amount, uint addAmount, byte merchantId)
     {
         _sale = null;
-        Run(() => (_sale = _terminal.Authorize((amount + addAmount) / 100m, "980", merchantId)).Approved ? 0 : 4, PaymentStates);
+        Run(() => (_sale = _terminal.Authorize((amount + addAmount) / 100m, "980", merchantId)).Approved, PaymentStates);
     }
 
-    public void Confirm() => Run(() => _terminal.Book() ? 0 : 5);
+    public void Confirm() => Run(() => _terminal.Book());
 
     /// <summary>
     /// The pending purchase is dropped at once, before the command ends.
@@ -144,20 +134,20 @@ internal sealed class EcrCommX : IBPOS1Lib
     public void Cancel()
     {
         _terminal.Cancel();
-        Run(() => 0);
+        Run(() => true);
     }
 
     public void Settlement(byte merchantId) => Run(() =>
     {
         (TotalsDebitNum, TotalsDebitAmt) = _terminal.CloseDay();
-        return 0;
+        return true;
     });
 
     /// <summary>
-    /// Sets LastResult to busy, then on another thread shows each state a moment and ends with the
-    /// error code that work returns (0 for success). A later command or CommClose supersedes it.
+    /// Sets LastResult to busy, then on another thread shows each state a moment and ends with Ok
+    /// when work succeeds, else Error. A later command or CommClose supersedes it.
     /// </summary>
-    private void Run(Func<int> work, int[] states = null, bool linked = true, [CallerMemberName] string command = null)
+    private void Run(Func<bool> work, int[] states = null, bool linked = true, [CallerMemberName] string command = null)
     {
         int id;
         lock (_sync)
@@ -179,7 +169,7 @@ internal sealed class EcrCommX : IBPOS1Lib
             {
                 if (id == _command)
                 {
-                    End(linked && !_terminal.IsOpen ? 1 : work());
+                    LastResult = (!linked || _terminal.IsOpen) && work() ? Ok : Error;
                 }
             }
         }) { IsBackground = true }.Start();
@@ -204,12 +194,5 @@ internal sealed class EcrCommX : IBPOS1Lib
             LastStatMsgCode = state;
             return true;
         }
-    }
-
-    private void End(int errorCode)
-    {
-        LastErrorCode = errorCode;
-        LastErrorDescription = Errors[errorCode];
-        LastResult = errorCode == 0 ? Ok : Error;
     }
 }
