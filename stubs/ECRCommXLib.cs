@@ -1,10 +1,11 @@
 /*
  * Stand-in for the Ingenico terminal's ECRcommX library (a COM object on Windows), not the maker's
  * code: the members that PosIngenico uses, over a SimulatedTerminal. A command sets LastResult to
- * 2 (busy) and ends a moment later on another thread with 0 or 1 (error). Purchase walks LastStatMsgCode through the payment states (1 waiting for
- * card, 2 card read, 3 PIN entry, 4 authorization, then 0) before it fills the card fields; the
- * card is read 4 s after the prompt. CommClose ends at once, and ends a running command with an
- * error. Amounts are in minor units, totals in major units.
+ * 2 (busy) and ends a moment later on another thread with 0 or 1 (error). Purchase walks
+ * LastStatMsgCode through the payment states (1 waiting for card, 2 card read, 3 PIN entry,
+ * 4 authorization, then 0) before it fills the card fields; the card is read 4 s after the
+ * prompt. CommClose ends at once, and ends a running command with an error. Amounts are in minor
+ * units, totals in major units.
  */
 using System;
 using System.Linq;
